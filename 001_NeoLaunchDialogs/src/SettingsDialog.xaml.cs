@@ -30,7 +30,7 @@ public partial class SettingsDialog : NeonWindow
 
         TitleBox.Text = config.Title;
         LabelBox.Text = config.DriveLabel;
-        AfterKeep.IsChecked = config.AfterLaunch == AfterLaunch.Keep;
+        AfterKeep.IsChecked = config.AfterLaunch == AfterLaunch.KeepOpen;
         AfterMin.IsChecked = config.AfterLaunch == AfterLaunch.Minimize;
         AfterClose.IsChecked = config.AfterLaunch == AfterLaunch.Close;
 
@@ -175,7 +175,7 @@ public partial class SettingsDialog : NeonWindow
         // default.
         _config.AfterLaunch = AfterClose.IsChecked == true ? AfterLaunch.Close
                             : AfterMin.IsChecked == true   ? AfterLaunch.Minimize
-                                                           : AfterLaunch.Keep;
+                                                           : AfterLaunch.KeepOpen;
 
         // Wer eine eigene autorun.inf hatte, dem halten wir den Namen nach.
         if (labelChanged && _autorun.GetState() is AutorunState.Ours or AutorunState.OursOutdated)

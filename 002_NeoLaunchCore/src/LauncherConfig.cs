@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace NeoLaunch.Core;
 
 public enum AfterLaunch { KeepOpen, Minimize, Close }
@@ -54,4 +56,12 @@ public sealed class LauncherConfig
 
     public List<AppGroup> Groups { get; set; } = new();
     public List<AppEntry> Apps { get; set; } = new();
+
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+
+    /// <summary>A missing file gives the defaults.</summary>
+    public static LauncherConfig Load(string path) =>
+        File.Exists(path) ? JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllText(path), JsonOptions) ?? new() : new();
+
+    public void Save(string path) => File.WriteAllText(path, JsonSerializer.Serialize(this, JsonOptions));
 }
