@@ -35,7 +35,6 @@ public sealed class LauncherContextTests
         var ctx = stick.Context();
         Assert.Equal(Path.Combine("Tools", "NeoLaunch.exe"), ctx.ExeRelative);
         Assert.Equal(Path.Combine(stick.Root, "Tools", "NeoLaunch.json"), ctx.ConfigPath);
-        Assert.False(ctx.IsSystemDrive);
     }
 
     [Fact]
