@@ -15,6 +15,7 @@ public sealed class DrivePathsTests
     [InlineData(@"C:\a\.\b\..\c", @"C:\a\c")]
     [InlineData(@"C:\..\a", @"C:\a")]
     [InlineData(@"..\a\.", @"..\a")]
+    [InlineData("d:foo", @"D:\foo")]
     public void Normalize(string path, string normalized) => Assert.Equal(normalized, DrivePaths.Normalize(path));
 
     [Fact]

@@ -91,7 +91,8 @@ public static class DrivePaths
         if (root != null)
         {
             prefix = root;
-            rest = path.Length > root.Length ? path[root.Length..] : "";
+            // The root's backslash may be missing from the path, as in "d:foo", so the rest starts at it.
+            rest = path.Length >= root.Length ? path[(root.Length - 1)..] : "";
             if (path.Length == 2) rest = "";
         }
         else
