@@ -50,7 +50,7 @@ public sealed class LauncherConfig
     public string StickToken { get; set; } = Guid.NewGuid().ToString("N");
     public bool LargeTiles { get; set; } = true;
     public bool CheckForUpdates { get; set; } = true;
-    public string UpdateUrl { get; set; } = "https://updates-new.example/download/latest.json";
+    public string UpdateUrl { get; set; } = UpdateCheck.DefaultUrl;
     public bool AutorunHandled { get; set; }
     public bool UngroupedCollapsed { get; set; }
 
