@@ -34,8 +34,8 @@ public static class DrivePaths
     {
         string full = Normalize(fullPath);
         string? root = GetRoot(full);
-        string? base_ = GetRoot(launcherRoot);
-        if (root == null || base_ == null || !string.Equals(root, base_, StringComparison.OrdinalIgnoreCase))
+        string? baseRoot = GetRoot(launcherRoot);
+        if (root == null || baseRoot == null || !string.Equals(root, baseRoot, StringComparison.OrdinalIgnoreCase))
             return full;
         return @"\" + full[root.Length..].TrimStart('\\');
     }
