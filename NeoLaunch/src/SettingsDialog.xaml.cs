@@ -171,7 +171,7 @@ public partial class SettingsDialog : NeonWindow
         bool labelChanged = Label != _config.DriveLabel;
         _config.Title = string.IsNullOrWhiteSpace(TitleBox.Text) ? "Meine Apps" : TitleBox.Text.Trim();
         _config.DriveLabel = Label;
-        // Close takes precedence over Minimize. If no radio button is checked, Keep is the
+        // Close takes precedence over Minimize. If no radio button is checked, KeepOpen is the
         // default.
         _config.AfterLaunch = AfterClose.IsChecked == true ? AfterLaunch.Close
                             : AfterMin.IsChecked == true   ? AfterLaunch.Minimize
